@@ -12,7 +12,7 @@ class Actualizador
     public string UrlBase;                                       // carpeta en el servidor, con barra final
     public Action<string, double> Progreso;                      // (texto, 0..1 o <0)
     public Action<Dictionary<string, object>> Noticias;          // noticias cargadas, llega aparte
-    public Action<string, bool, bool> Fin;                       // (versionActual, huboError, huboRelanzable)
+    public Action<string, bool, bool> Fin;                       // (versionActual, todoBien, huboRelanzable)
     public bool Completa;                                        // reparar TODO, verificando todos los md5
 
     // Huellas (md5 + tamaño + fecha) de los archivos ya comprobados, asi no se
@@ -285,7 +285,7 @@ class Actualizador
                 string completo = RutaSegura(ruta);
                 string md5 = Programa.Txt(a, "m");
                 bool esIdentico = string.Equals(Path.GetFileName(completo), Programa.ExeNombre, StringComparison.OrdinalIgnoreCase)
-                               && string.Equals(Path.GetDirectoryName(completo).TrimEnd('\\'), Programa.Dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                               && string.Equals(Path.GetDirectoryName(completo).TrimEnd('\\', '/'), Programa.Dir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
                 Directory.CreateDirectory(Path.GetDirectoryName(completo));
                 string archivoTmp = completo + (esIdentico ? ".nuevo" : ".descarga");
                 string md5Bajado = BajarArchivo(UrlDe(UrlBase + "archivos/", ruta) + (md5 != "" ? "?m=" + md5 : ""),

@@ -176,7 +176,7 @@ class Vigilante
     {
         // A background thread keeps a slow server from delaying the check or keeping the launcher
         // open; errors are dropped.
-        string url = "http://203.0.113.10:8090/senal?pc=" + pc + "&v="
+        string url = Programa.URL_SENAL + "?pc=" + pc + "&v="
                    + Uri.EscapeDataString(Version ?? "") + "&" + extra;
         (new Thread(delegate()
         {
