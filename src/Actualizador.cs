@@ -171,6 +171,7 @@ class Actualizador
                 string img = Programa.Txt(n, "imagen");
                 string imgMd5 = Programa.Txt(n, "imagen_md5");
                 if (img == "" || img.Contains("/") || img.Contains("\\") || img.Contains("..")) continue;
+                if (imgMd5.Contains("/") || imgMd5.Contains("\\") || imgMd5.Contains("..")) continue;
                 // cachear la imagen por su md5 (asi, si cambia la noticia, tambien cambia el nombre)
                 string cache = Path.Combine(Programa.Cache, (imgMd5 != "" ? imgMd5 : img) + Path.GetExtension(img));
                 if (!File.Exists(cache))
@@ -227,7 +228,7 @@ class Actualizador
             sinConexion = true;
             if (!Completa) { Fin(version, false, false); return; } // sin conexion: se juega igual
             try { json = File.ReadAllText(ArchivoManifiesto, Encoding.UTF8); } catch { }
-            if (json == null) { Fin(version, true, false); return; }
+            if (json == null) { Fin(version, false, false); return; }
         }
 
         Dictionary<string, object> manifiesto;

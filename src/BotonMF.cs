@@ -44,8 +44,8 @@ class BotonMF : Control
         g.DrawImage(encima ? luz : normal, 3, 3, 300, 46);
         using (Font t = new Font("Tahoma", 11.5f, FontStyle.Bold))
         using (Font d = new Font("Tahoma", 8f))
+        using (StringFormat fmt = new StringFormat())
         {
-            StringFormat fmt = new StringFormat();
             fmt.Alignment = StringAlignment.Center;
             g.DrawString(Titulo, t, Brushes.White, new RectangleF(3, 6, 300, 22), fmt);
             using (SolidBrush sb = new SolidBrush(Color.FromArgb(215, 235, 255)))

@@ -359,6 +359,7 @@ class Actualizador
                 if (d == null) continue;
                 string img = Programa.Txt(d, "imagen"), md5 = Programa.Txt(d, "imagen_md5");
                 if (img == "" || img.Contains("/") || img.Contains("\\") || img.Contains("..")) continue;
+                if (md5.Contains("/") || md5.Contains("\\") || md5.Contains("..")) continue;
                 string local = Path.Combine(Programa.Cache, (md5 != "" ? md5 : img) + Path.GetExtension(img));
                 if (!File.Exists(local))
                 {
@@ -398,7 +399,7 @@ class Actualizador
             sinRed = true;
             if (!Completa) { Fin(versionActual, false, false); return; }
             try { json = File.ReadAllText(ArchivoManifiesto, Encoding.UTF8); } catch { }
-            if (json == null) { Fin(versionActual, true, false); return; }
+            if (json == null) { Fin(versionActual, false, false); return; }
         }
         try { m = (Dictionary<string, object>)js.DeserializeObject(json); }
         catch { Fin(versionActual, false, false); return; }

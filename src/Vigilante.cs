@@ -60,7 +60,7 @@ class Vigilante
         // The next check sends the game count at once.
         ultimaSenal = DateTime.MinValue;     // avisar cuanto antes a estadísticas
         // First check after 1.5 s, then every 5 s; one timer while games remain.
-        if (reloj == null) reloj = new Timer(Revisar, null, 1500, 5000);
+        lock (cerrojo) { if (reloj == null) reloj = new Timer(Revisar, null, 1500, 5000); }
     }
 
     void Limpiar()
@@ -76,12 +76,11 @@ class Vigilante
         try
         {
         int quedan;
-        lock (cerrojo) { Limpiar(); quedan = juegos.Count; }
+        // Clearing the timer under the same lock lets Agregar start a fresh one for the next game.
+        lock (cerrojo) { Limpiar(); quedan = juegos.Count; if (quedan == 0) { reloj.Change(-1, -1); reloj = null; } }
 
         if (quedan == 0)
         {
-            // Clearing the timer lets Agregar start a fresh one for the next game.
-            reloj.Change(-1, -1); reloj = null;
             if (detectado != null) { detectado = null; Aviso(""); }
             Terminado();
             return;

@@ -111,13 +111,15 @@ public class PruebasActualizador
         {
             s.Archivos["noticias/noticias.json"] = Comun.Bytes(new JavaScriptSerializer().Serialize(new {
                 carrusel = new[] { new { imagen = "a.png", imagen_md5 = md5, url = "u" } },
-                novedades = new[] { new { imagen = "../b.png", imagen_md5 = "", url = "v" } } }));
+                novedades = new[] { new { imagen = "../b.png", imagen_md5 = "", url = "v" },
+                    new { imagen = "a.png", imagen_md5 = "../a", url = "w" } } }));
             s.Archivos["noticias/a.png"] = png;
 
             Comun.Resultado res = Comun.Correr(new Actualizador { UrlBase = s.Url });
 
             Assert.Equal(esperado, Programa.Txt(Primera(res.Noticias, "carrusel"), "_local"));
             Assert.Equal("", Programa.Txt(Primera(res.Noticias, "novedades"), "_local"));
+            Assert.False(File.Exists(Path.Combine(Programa.Dir, "a.png")));
         }
         Assert.Equal(png, File.ReadAllBytes(esperado));
 
