@@ -253,8 +253,8 @@ class Actualizador
                 if (Completa && string.Equals(Path.GetFileName(completo), Programa.ExeNombre, StringComparison.OrdinalIgnoreCase)) continue; // no se toca a si mismo
                 if (visto % 25 == 0) Progreso("Revisando archivos...", (double)visto / lista.Length);
 
-                bool relanzable = Programa.Txt(a, "f") == "1";
-                if (relanzable)
+                bool soloSiFalta = Programa.Txt(a, "f") == "1";
+                if (soloSiFalta)
                 {
                     // solo se baja si no existe
                     if (!File.Exists(completo)) { falta.Add(a); totalTodo += Convert.ToInt64(a["t"]); }
@@ -285,10 +285,10 @@ class Actualizador
                 string ruta = Programa.Txt(a, "r");
                 string completo = RutaSegura(ruta);
                 string md5 = Programa.Txt(a, "m");
-                bool esIdentico = string.Equals(Path.GetFileName(completo), Programa.ExeNombre, StringComparison.OrdinalIgnoreCase)
-                               && string.Equals(Path.GetDirectoryName(completo).TrimEnd('\\', '/'), Programa.Dir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
+                bool esLanzadorNuevo = string.Equals(Path.GetFileName(completo), Programa.ExeNombre, StringComparison.OrdinalIgnoreCase)
+                                   && string.Equals(Path.GetDirectoryName(completo).TrimEnd('\\', '/'), Programa.Dir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
                 Directory.CreateDirectory(Path.GetDirectoryName(completo));
-                string archivoTmp = completo + (esIdentico ? ".nuevo" : ".descarga");
+                string archivoTmp = completo + (esLanzadorNuevo ? ".nuevo" : ".descarga");
                 string md5Bajado = BajarArchivo(UrlDe(UrlBase + "archivos/", ruta) + (md5 != "" ? "?m=" + md5 : ""),
                     archivoTmp, Convert.ToInt64(a["t"]), yaHecho, totalTodo, Path.GetFileName(ruta));
                 yaHecho += Convert.ToInt64(a["t"]);
@@ -297,7 +297,7 @@ class Actualizador
                     try { File.Delete(archivoTmp); } catch { }
                     throw new Exception("archivo dañado al bajar: " + ruta);
                 }
-                if (esIdentico)
+                if (esLanzadorNuevo)
                 {
                     // no se puede borrarse a si mismo: se cambia al proximo inicio
                     huboRelanzable = true;
