@@ -114,9 +114,8 @@ static class Programa
         {
             AplicarModo(modo);
             LimpiarLogosClan();
-            Process p = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "Client.exe"),
+            return Process.Start(new ProcessStartInfo(Path.Combine(Dir, "Client.exe"),
                 "NetComCB 1 1 " + CLAVE) { WorkingDirectory = Dir });
-            return p;
         }
         catch (Exception e)
         {
@@ -158,14 +157,14 @@ static class Programa
         campos["posX"] = "-32000";
         campos["posY"] = "-32000";
 
-        Encoding anti = Encoding.Default;
-        string[] linias = File.Exists(IniDdraw) ? File.ReadAllLines(IniDdraw, anti) : new string[] { "[ddraw]" };
+        Encoding ansi = Encoding.Default;
+        string[] lineas = File.Exists(IniDdraw) ? File.ReadAllLines(IniDdraw, ansi) : new string[] { "[ddraw]" };
         bool enDdraw = false;
         HashSet<string> puestos = new HashSet<string>();
         int finSeccion = -1;
-        for (int i = 0; i < linias.Length; i++)
+        for (int i = 0; i < lineas.Length; i++)
         {
-            string l = linias[i].Trim();
+            string l = lineas[i].Trim();
             if (l.StartsWith("["))
             {
                 if (enDdraw) { finSeccion = i; break; }
@@ -178,14 +177,14 @@ static class Programa
             string clave = l.Substring(0, eq).Trim();
             if (campos.ContainsKey(clave))
             {
-                linias[i] = clave + "=" + campos[clave];
+                lineas[i] = clave + "=" + campos[clave];
                 puestos.Add(clave);
             }
         }
-        List<string> fin = new List<string>(linias);
+        List<string> fin = new List<string>(lineas);
         foreach (KeyValuePair<string, string> kv in campos)
             if (!puestos.Contains(kv.Key)) fin.Insert(finSeccion < 0 ? fin.Count : finSeccion, kv.Key + "=" + kv.Value);
-        File.WriteAllLines(IniDdraw, fin.ToArray(), anti);
+        File.WriteAllLines(IniDdraw, fin.ToArray(), ansi);
     }
 
     // ---------------- utilidades visuales ----------------
