@@ -44,13 +44,12 @@ class VentanaPantalla : Form
         aviso.Location = new Point(70, 380);
         Controls.Add(aviso);
 
-        string defecto = modo;
         if (StartPosition == FormStartPosition.CenterParent && Owner == null)
             StartPosition = FormStartPosition.CenterScreen;
         // Enter confirms the current mode; Escape and the close box leave Elegido null, meaning no
         // choice.
         KeyDown += delegate(object s, KeyEventArgs e) {
-            if (e.KeyCode == Keys.Return) { Elegido = defecto; Close(); }
+            if (e.KeyCode == Keys.Return) { Elegido = modo; Close(); }
             if (e.KeyCode == Keys.Escape) Close();
         };
     }
